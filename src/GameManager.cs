@@ -353,6 +353,7 @@ public class GameManager : MonoBehaviour {
 			StartCoroutine(PostRank(data.token, cookie));
 		} else {
 			print ("something wrong: " + www.text);
+			NoNetwork();
 		}
 	}
 
@@ -392,6 +393,7 @@ public class GameManager : MonoBehaviour {
 			panelCountRankText.text = rankString + mcr + "/" + mcc;
 		} else {
 			print ("something wrong: " + www.text);
+			NoNetwork();
 		}
 	}
 

@@ -200,5 +200,12 @@ public class GameTests {
 		Play("tap", "point", "fall");
 		Assert.Equal("Rank 1/1", Text("Canvas/Panel/RankText"));
 		Assert.Equal("Rank 1/1", Text("Canvas/Panel/CountRankText"));
+		// The server can't be reached: the panel says so instead of loading forever.
+		WebProxy proxy = (WebProxy) HttpClient.DefaultProxy;
+		Uri address = proxy.Address;
+		proxy.Address = new Uri("http://127.0.0.1:1");
+		Play("again", "tap", "fall");
+		proxy.Address = address;
+		Assert.Equal("No Network", Text("Canvas/Panel/RankText"));
 	}
 }
