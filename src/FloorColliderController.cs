@@ -4,7 +4,7 @@ public class FloorColliderController : MonoBehaviour {
 	private GameManager gameManager;
 
 	void Awake() {
-		GameObject gameManagerGameObject = (GameObject) GameObject.Find("Scripts/GameManager");
+		GameObject gameManagerGameObject = GameObject.Find("Scripts/GameManager");
 		gameManager = gameManagerGameObject.GetComponent<GameManager>();
 	}
 

@@ -34,8 +34,8 @@ public class GameManager : MonoBehaviour {
 		GameObject panel = GameObject.Find("Canvas/Panel");
 		panelRectTransform = panel.GetComponent<RectTransform>();
 
-		GameObject scoreTextGameObject = (GameObject) GameObject.Find("Canvas/ScorePanel/ScoreText");
-		GameObject bestScoreTextGameObject = (GameObject) GameObject.Find("Canvas/ScorePanel/BestText");
+		GameObject scoreTextGameObject = GameObject.Find("Canvas/ScorePanel/ScoreText");
+		GameObject bestScoreTextGameObject = GameObject.Find("Canvas/ScorePanel/BestText");
 
 		scoreText = scoreTextGameObject.GetComponent<Text>();
 		scoreText.text = score + "0pt";
