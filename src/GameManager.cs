@@ -321,8 +321,7 @@ public class GameManager : MonoBehaviour {
 		form.AddField ("authenticity_token", token);
 		System.Collections.Generic.Dictionary<string, string> headers = new System.Collections.Generic.Dictionary<string, string> ();
 		headers.Add ("Cookie", cookie);
-		byte[] rawData = form.data;
-		WWW www = new WWW ("http://ranking.example/ranking/users.json", rawData, headers);
+		WWW www = new WWW ("http://ranking.example/ranking/users.json", form.data, headers);
 		
 		yield return www;
 		
@@ -368,8 +367,7 @@ public class GameManager : MonoBehaviour {
 		form.AddField("authenticity_token", token);
 		System.Collections.Generic.Dictionary<string, string> headers = new System.Collections.Generic.Dictionary<string, string>();
 		headers.Add ("Cookie", cookie);
-		byte[] rawData = form.data;
-		WWW www = new WWW("http://ranking.example/ranking/user_high_scores.json", rawData, headers);
+		WWW www = new WWW("http://ranking.example/ranking/user_high_scores.json", form.data, headers);
 		yield return www;
 	
 		if (www.error == null) {
