@@ -328,8 +328,8 @@ public class GameManager : MonoBehaviour {
 		if (www.error == null) {
 			print ("success: " + www.text);
 
-			UserIdData user_id = LitJson.JsonMapper.ToObject<UserIdData>(www.text);
-			PlayerPrefs.SetInt("user_id", user_id.user_id);
+			UserIdData data = LitJson.JsonMapper.ToObject<UserIdData>(www.text);
+			PlayerPrefs.SetInt("user_id", data.user_id);
 			PlayerPrefs.SetString("user_hash_id", user_hash_id);
 		} else {
 			print ("something wrong: " + www.text);
